@@ -1,4 +1,3 @@
-using CALRIBEX.LANVARO.Model.AccommodationBooking;
 using CALRIBEX.LANVARO.Model.Telegram;
 using CALRIBEX.LANVARO.Security.AccessPolicy;
 using CALRIBEX.LANVARO.Security.Claim;

@@ -1,5 +1,4 @@
 using System.Linq;
-using CALRIBEX.LANVARO.Model.AccommodationBooking;
 using CALRIBEX.LANVARO.Model.DataFilter;
 using CALRIBEX.LANVARO.Model.Telegram;
 

@@ -1,0 +1,10 @@
+namespace CALRIBEX.LANVARO.Model.Communication
+{
+    public enum MessageType
+    {
+        Text,
+        Command,
+        Photo,
+        Document
+    }
+}

@@ -1,0 +1,9 @@
+namespace CALRIBEX.LANVARO.Model
+{
+    public interface IArchivableEntity
+    {
+        void Archive();
+
+        bool IsArchived();
+    }
+}

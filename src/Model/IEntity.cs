@@ -1,0 +1,6 @@
+namespace CALRIBEX.LANVARO.Model
+{
+    public interface IEntity
+    {
+    }
+}

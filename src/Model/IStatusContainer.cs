@@ -1,0 +1,7 @@
+namespace CALRIBEX.LANVARO.Model
+{
+    public interface IStatusContainer
+    {
+        EntityStatus GetStatus();
+    }
+}

@@ -1,0 +1,10 @@
+namespace CALRIBEX.LANVARO.Model.Telegram
+{
+    public enum BotMemberStatus
+    {
+        New,
+        Approved,
+        Declined,
+        Archived
+    }
+}
