@@ -3,7 +3,6 @@ using CALRIBEX.LANVARO.Meta.Security.Filter;
 using CALRIBEX.LANVARO.Meta.Security.UserProfile;
 using CALRIBEX.LANVARO.Meta.Sorter;
 using CALRIBEX.LANVARO.Model;
-using CALRIBEX.LANVARO.Model.Communication;
 using CALRIBEX.LANVARO.Model.Contacts;
 using CALRIBEX.LANVARO.Model.DataFilter;
 using CALRIBEX.LANVARO.Model.Telegram;
@@ -21,13 +20,6 @@ namespace CALRIBEX.LANVARO.Tests
     public class AccessTests : StoreTest
     {
         private readonly VirtualAssistantManagerProfile profile = new VirtualAssistantManagerProfile();
-
-        private static BotMember SaveMember(string id, BotMemberStatus status)
-        {
-            BotMember member = new BotMember { Channel = new TelegramCommunicationChannel { ID = id }, Settings = new BotMemberSettings { Status = status } };
-            member.Save();
-            return member;
-        }
 
         [Fact]
         public void ManagersMayCreateAndUpdateBotsButNotRenameThemOrTouchTheirKey()
@@ -97,10 +89,10 @@ namespace CALRIBEX.LANVARO.Tests
         [Fact]
         public void SorterOrdersMembersByUsernameNameThenUser()
         {
-            BotMember first = SaveMember("1", BotMemberStatus.New);
-            BotMember second = SaveMember("2", BotMemberStatus.New);
-            BotMember third = SaveMember("3", BotMemberStatus.New);
-            BotMember fourth = SaveMember("4", BotMemberStatus.New);
+            BotMember first = SaveMember("1");
+            BotMember second = SaveMember("2");
+            BotMember third = SaveMember("3");
+            BotMember fourth = SaveMember("4");
             first.Name = "Zoe";
             second.Username = "ann";
             second.Name = "Bea";

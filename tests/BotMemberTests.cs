@@ -1,5 +1,4 @@
 using CALRIBEX.LANVARO.Model;
-using CALRIBEX.LANVARO.Model.Communication;
 using CALRIBEX.LANVARO.Model.Contacts;
 using CALRIBEX.LANVARO.Model.Telegram;
 using System;
@@ -10,17 +9,10 @@ namespace CALRIBEX.LANVARO.Tests
 {
     public class BotMemberTests : StoreTest
     {
-        private static BotMember SaveMember()
-        {
-            BotMember member = new BotMember { Channel = new TelegramCommunicationChannel { ID = "7" }, Settings = new BotMemberSettings() };
-            member.Save();
-            return member;
-        }
-
         [Fact]
         public void ApproveLinksTheMemberToTheUserAndIsSaved()
         {
-            BotMember member = SaveMember();
+            BotMember member = SaveMember("7");
             Contact contact = new Contact { Name = "Ann" };
 
             member.Approve(contact);
@@ -36,7 +28,7 @@ namespace CALRIBEX.LANVARO.Tests
         [Fact]
         public void DeclineAndArchiveSetTheStatusThatGetStatusTells()
         {
-            BotMember member = SaveMember();
+            BotMember member = SaveMember("7");
             Assert.Equal(EntityStatus.StatusSeverity.Warning, member.GetStatus().Severity);
             Assert.Equal("waiting for approval", member.GetStatus().Text);
             Assert.False(member.IsArchived());
@@ -57,7 +49,7 @@ namespace CALRIBEX.LANVARO.Tests
         [Fact]
         public void FixSetsTheRegistrationDateFromTheCreatedDate()
         {
-            BotMember member = SaveMember();
+            BotMember member = SaveMember("7");
             member.Settings = null;
             member.CreatedDate = new DateTime(2026, 1, 2);
 
@@ -69,7 +61,7 @@ namespace CALRIBEX.LANVARO.Tests
         [Fact]
         public void DeleteUnlinksTheMemberFromItsUser()
         {
-            BotMember member = SaveMember();
+            BotMember member = SaveMember("7");
             Contact contact = new Contact { Name = "Ann" };
             member.Approve(contact);
 

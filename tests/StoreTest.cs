@@ -1,4 +1,5 @@
 using CALRIBEX.LANVARO.Model;
+using CALRIBEX.LANVARO.Model.Communication;
 using CALRIBEX.LANVARO.Model.Telegram;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
@@ -99,6 +100,13 @@ namespace CALRIBEX.LANVARO.Tests
             };
             bot.Save();
             return bot;
+        }
+
+        protected static BotMember SaveMember(string chat, BotMemberStatus status = BotMemberStatus.New, Bot receiver = null)
+        {
+            BotMember member = new BotMember { Channel = new TelegramCommunicationChannel { ID = chat }, Settings = new BotMemberSettings { Status = status, RegistrationReceiver = receiver } };
+            member.Save();
+            return member;
         }
 
         /// <summary>

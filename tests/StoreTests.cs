@@ -1,6 +1,5 @@
 using CALRIBEX.LANVARO.Meta.Workflow;
 using CALRIBEX.LANVARO.Model;
-using CALRIBEX.LANVARO.Model.Communication;
 using CALRIBEX.LANVARO.Model.Contacts;
 using CALRIBEX.LANVARO.Model.Telegram;
 using System.ComponentModel.DataAnnotations;
@@ -17,8 +16,7 @@ namespace CALRIBEX.LANVARO.Tests
         {
             Contact contact = new Contact { Name = "Ann" };
             Bot bot = SaveBot(OperatingMode.Polling, contact);
-            BotMember member = new BotMember { Channel = new TelegramCommunicationChannel { ID = "7" }, Settings = new BotMemberSettings { RegistrationReceiver = bot } };
-            member.Save();
+            BotMember member = SaveMember("7", BotMemberStatus.New, bot);
             contact.TelegramUsers.Add(member);
             contact.Save();
 

@@ -55,11 +55,9 @@ namespace CALRIBEX.LANVARO.Tests
             Bot bot = SaveBot(OperatingMode.Polling, contact);
             foreach (BotMemberStatus status in Enum.GetValues<BotMemberStatus>())
             {
-                new BotMember { Channel = new TelegramCommunicationChannel { ID = ((int)status).ToString() }, Settings = new BotMemberSettings { Status = status } }.Save();
+                SaveMember(((int)status).ToString(), status);
             }
-            BotMember member = new BotMember { Channel = new TelegramCommunicationChannel { ID = "9" }, Settings = new BotMemberSettings() };
-            member.Save();
-            member.Approve(contact);
+            SaveMember("9").Approve(contact);
             MessageProcessor processor = new MessageProcessor();
             Action<long, string, string> process = (chat, text, type) => processor.Process(bot, Post(bot, chat, text, type).ToObject<Update>());
 
@@ -117,7 +115,7 @@ namespace CALRIBEX.LANVARO.Tests
         public void ApproveNotifiesThroughTheReceivingBotOnce()
         {
             Bot bot = SaveBot(OperatingMode.Polling);
-            BotMember member = new BotMember { Channel = new TelegramCommunicationChannel { ID = "7" }, Settings = new BotMemberSettings { RegistrationReceiver = bot } };
+            BotMember member = SaveMember("7", BotMemberStatus.New, bot);
 
             member.Approve(new Contact { Name = "Ann" });
             member.Approve(member.User);
