@@ -47,7 +47,8 @@ namespace CALRIBEX.LANVARO.Model
             {
                 Load();
             }
-            return new NullSafeQuery<T>(entities.OfType<T>().ToList().AsQueryable().Provider, null);
+            IQueryable<T> saved = entities.OfType<T>().ToList().AsQueryable();
+            return new NullSafeQuery<T>(saved.Provider, saved.Expression);
         }
 
         internal static void Store(IEntity entity)
@@ -100,7 +101,7 @@ namespace CALRIBEX.LANVARO.Model
             public NullSafeQuery(IQueryProvider inner, Expression expression)
             {
                 this.inner = inner;
-                Expression = expression ?? ((IQueryable)inner).Expression;
+                Expression = expression;
             }
 
             public Type ElementType => typeof(T);
