@@ -68,8 +68,9 @@ namespace CALRIBEX.LANVARO.Model
 
         private static void Load()
         {
-            entities = File.Exists(path) ? JsonConvert.DeserializeObject<List<IEntity>>(File.ReadAllText(path), settings) : new List<IEntity>();
+            // The time is taken before the read, so a write that comes during it is read next time.
             readTime = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : default(DateTime);
+            entities = readTime != default(DateTime) ? JsonConvert.DeserializeObject<List<IEntity>>(File.ReadAllText(path), settings) : new List<IEntity>();
         }
 
         private static void Write()
