@@ -28,6 +28,11 @@ namespace CALRIBEX.LANVARO.Tests
     {
         protected static readonly HttpClient Http = new HttpClient();
 
+        /// <summary>
+        /// The texts of Meta/Resources/Bot.
+        /// </summary>
+        protected static readonly ResourceManager Resources = new ResourceManager("CALRIBEX.LANVARO.Meta.Resources.Bot", typeof(Bot).Assembly);
+
         private static readonly Lazy<string> telegram = new Lazy<string>(() => Launch("TelegramBotApi.dll"));
 
         protected StoreTest()
@@ -134,7 +139,7 @@ namespace CALRIBEX.LANVARO.Tests
 
         protected static string Text(string key, params object[] values)
         {
-            return string.Format(new ResourceManager("CALRIBEX.LANVARO.Meta.Resources.Bot", typeof(Bot).Assembly).GetString(key, Application.Current.Culture), values);
+            return string.Format(Resources.GetString(key, Application.Current.Culture), values);
         }
     }
 }

@@ -11,7 +11,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Resources;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -130,13 +129,12 @@ namespace CALRIBEX.LANVARO.Tests
         {
             Bot bot = SaveBot(OperatingMode.Polling);
             TelegramCommunicationChannel channel = new TelegramCommunicationChannel { ID = "7" };
-            ResourceManager resources = new ResourceManager("CALRIBEX.LANVARO.Meta.Resources.Bot", typeof(Bot).Assembly);
 
             channel.SendFile(bot, new byte[] { 1, 2 }, "list.pdf");
             channel.ReplyTo(bot, "3", "Noted");
-            channel.SendTemplate(bot, CultureInfo.InvariantCulture, resources, "Status", new BotMember());
+            channel.SendTemplate(bot, CultureInfo.InvariantCulture, Resources, "Status", new BotMember());
             channel.SendTemplate(bot, "{PublicName} is {Name}", bot);
-            channel.SendTemplate(bot, CultureInfo.InvariantCulture, resources, "Missing", bot);
+            channel.SendTemplate(bot, CultureInfo.InvariantCulture, Resources, "Missing", bot);
 
             JArray sent = Sent(bot);
             Assert.Equal("list.pdf", (string)sent[0]["document"]["file_name"]);

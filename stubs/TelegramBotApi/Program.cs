@@ -15,7 +15,7 @@ ConcurrentDictionary<string, BotState> bots = new ConcurrentDictionary<string, B
 
 app.MapPost("/bot{token}/{method}", async (string token, string method, HttpRequest request) =>
 {
-    BotState bot = bots.GetOrAdd(token, _ => new BotState());
+    BotState bot = State(token);
     Dictionary<string, string> parameters = new Dictionary<string, string>();
     string document = null;
     if (request.HasFormContentType)
@@ -93,7 +93,7 @@ app.MapPost("/bot{token}/{method}", async (string token, string method, HttpRequ
 // which becomes the next update.
 app.MapPost("/test/{token}/message", async (string token, HttpRequest request) =>
 {
-    BotState bot = bots.GetOrAdd(token, _ => new BotState());
+    BotState bot = State(token);
     JsonObject message = (JsonObject)await JsonNode.ParseAsync(request.Body);
     lock (bot)
     {
@@ -106,14 +106,19 @@ app.MapPost("/test/{token}/message", async (string token, HttpRequest request) =
 });
 app.MapGet("/test/{token}/sent", (string token) =>
 {
-    BotState bot = bots.GetOrAdd(token, _ => new BotState());
+    BotState bot = State(token);
     lock (bot)
     {
         return Results.Json(new JsonArray(bot.Sent.Select(i => i.DeepClone()).ToArray()));
     }
 });
-app.MapGet("/test/{token}/webhook", (string token) => bots.GetOrAdd(token, _ => new BotState()).Webhook ?? "");
+app.MapGet("/test/{token}/webhook", (string token) => State(token).Webhook ?? "");
 app.Run();
+
+BotState State(string token)
+{
+    return bots.GetOrAdd(token, _ => new BotState());
+}
 
 static IResult Answer(JsonNode result)
 {
