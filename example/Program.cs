@@ -15,6 +15,7 @@ using CALRIBEX.LANVARO.Security.AccessPolicy;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
 
@@ -80,7 +81,7 @@ try
     }
     return 0;
 }
-catch (Exception ex) when (ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException || ex is KeyNotFoundException)
+catch (Exception ex) when (ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException || ex is KeyNotFoundException || ex is ValidationException)
 {
     Console.Error.WriteLine(ex.Message);
     return 1;
