@@ -163,7 +163,7 @@ namespace CALRIBEX.LANVARO.Model.Telegram
         {
             // member is tested for null only after the Any call, so a null member reaches Contains
             // before the check.
-            return Members != null && Members.Any((ITelegramUser i) => i.TelegramUsers.Contains(member)) && member != null && member.Settings.Status == BotMemberStatus.Approved;
+            return Members != null && Members.Any((ITelegramUser i) => i.TelegramUsers.Contains(member)) && member != null && member.Settings != null && member.Settings.Status == BotMemberStatus.Approved;
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace CALRIBEX.LANVARO.Model.Telegram
         /// </summary>
         public virtual bool CanSendMedia(BotMember member)
         {
-            return AllowedMediaSending != null && AllowedMediaSending.Any((ITelegramUser j) => j.TelegramUsers.Contains(member)) && member != null && member.Settings.Status == BotMemberStatus.Approved;
+            return AllowedMediaSending != null && AllowedMediaSending.Any((ITelegramUser j) => j.TelegramUsers.Contains(member)) && member != null && member.Settings != null && member.Settings.Status == BotMemberStatus.Approved;
         }
 
         /// <summary>
