@@ -1,7 +1,5 @@
 using CALRIBEX.LANVARO.Model.Telegram;
 using CALRIBEX.LANVARO.Sorter;
-using System;
-using System.Linq.Expressions;
 
 namespace CALRIBEX.LANVARO.Meta.Sorter
 {
@@ -13,9 +11,9 @@ namespace CALRIBEX.LANVARO.Meta.Sorter
         /// </summary>
         protected override void Sort()
         {
-            base.SetOrder<BotMember>().ThenBy((Expression<Func<BotMember, object>>)((BotMember i) => i.Username)).ThenBy((Expression<Func<BotMember, object>>)((BotMember i) => i.Name)).ThenBy((Expression<Func<BotMember, object>>)((BotMember i) => i.User));
-            base.SetOrder<BotMemberSettings>().ThenBy((Expression<Func<BotMemberSettings, object>>)((BotMemberSettings i) => i.Status)).ThenBy((Expression<Func<BotMemberSettings, object>>)((BotMemberSettings i) => i.RegistrationDate))
-                .ThenBy((Expression<Func<BotMemberSettings, object>>)((BotMemberSettings i) => i.RegistrationReceiver));
+            SetOrder<BotMember>().ThenBy(i => i.Username).ThenBy(i => i.Name).ThenBy(i => i.User);
+            SetOrder<BotMemberSettings>().ThenBy(i => i.Status).ThenBy(i => i.RegistrationDate)
+                .ThenBy(i => i.RegistrationReceiver);
         }
     }
 }
