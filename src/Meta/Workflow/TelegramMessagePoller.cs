@@ -5,6 +5,7 @@ using CALRIBEX.LANVARO.Model;
 using CALRIBEX.LANVARO.Model.Telegram;
 using CALRIBEX.LANVARO.Workflow;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -20,34 +21,34 @@ namespace CALRIBEX.LANVARO.Meta.Workflow
         {
             // The query dereferences Settings, so bots whose Settings is null may never be
             // selected here.
-            IQueryable<Bot> queryable = (from i in EntityStore.Query<Bot>()
+            IQueryable<Bot> bots = (from i in EntityStore.Query<Bot>()
                 where i.Settings.Mode == OperatingMode.Polling
                 select i);
-            if (queryable.Count() > 0)
+            if (bots.Count() > 0)
             {
-                foreach (Bot item in queryable)
+                foreach (Bot bot in bots)
                 {
-                    if (item.Settings == null)
+                    if (bot.Settings == null)
                     {
-                        item.Settings = new BotSettings();
+                        bot.Settings = new BotSettings();
                     }
-                    TelegramClient telegramClient = new TelegramClient(item.ApiKey);
+                    TelegramClient telegramClient = new TelegramClient(bot.ApiKey);
                     // Offset + 1 asks only for updates after the last one handled, e.g. Offset 100
                     // fetches from 101.
-                    System.Collections.Generic.List<Update> updates = telegramClient.GetUpdates(item.Settings.Offset + 1);
-                    if (updates.Count() > 0)
+                    List<Update> updates = telegramClient.GetUpdates(bot.Settings.Offset + 1);
+                    if (updates.Count > 0)
                     {
                         MessageProcessor messageProcessor = new MessageProcessor();
-                        foreach (Update item2 in updates)
+                        foreach (Update update in updates)
                         {
-                            messageProcessor.Process(item, item2);
+                            messageProcessor.Process(bot, update);
                         }
                         // Offset is advanced only after all updates are processed; if one throws,
                         // nothing is saved and the batch is fetched again next run.
-                        item.Settings.Offset = updates.Max((Update i) => i.update_id);
+                        bot.Settings.Offset = updates.Max(i => i.update_id);
                     }
-                    item.Settings.LastPollDateTime = DateTime.UtcNow;
-                    item.Save(false);
+                    bot.Settings.LastPollDateTime = DateTime.UtcNow;
+                    bot.Save(false);
                 }
             }
             return Task.CompletedTask;
