@@ -120,7 +120,7 @@ namespace CALRIBEX.LANVARO.Model.Telegram
         public virtual void SetOperatingMode(OperatingMode mode, [ConditionalAvailability("mode", ConditionalAvailabilityMode.Selected, OperatingMode.Webhook)] string domain)
         {
             TelegramClient telegramClient = new TelegramClient(ApiKey);
-            string text = string.Format("https://{0}{1}{2}", domain, Application.Current.ResolveUrl("api/telegram/webhook/"), Name);
+            string webhookUrl = string.Format("https://{0}{1}{2}", domain, Application.Current.ResolveUrl("api/telegram/webhook/"), Name);
             // Settings may be null on stored bots, so it is created before the mode and URL are
             // written.
             if (Settings == null)
@@ -128,7 +128,7 @@ namespace CALRIBEX.LANVARO.Model.Telegram
                 Settings = new BotSettings();
             }
             Settings.Mode = mode;
-            Settings.Webhook = text;
+            Settings.Webhook = webhookUrl;
             // Polling removes any registered webhook so updates can be fetched by polling; other
             // modes only store settings.
             switch (mode)
@@ -137,7 +137,7 @@ namespace CALRIBEX.LANVARO.Model.Telegram
                     telegramClient.RemoveWebhook();
                     break;
                 case OperatingMode.Webhook:
-                    telegramClient.AddWebhook(text);
+                    telegramClient.AddWebhook(webhookUrl);
                     break;
             }
             // Saved after the remote call, so if registering or removing the webhook throws, the
@@ -163,7 +163,7 @@ namespace CALRIBEX.LANVARO.Model.Telegram
         {
             // member is tested for null only after the Any call, so a null member reaches Contains
             // before the check.
-            return Members != null && Members.Any((ITelegramUser i) => i.TelegramUsers.Contains(member)) && member != null && member.Settings != null && member.Settings.Status == BotMemberStatus.Approved;
+            return Members != null && Members.Any(i => i.TelegramUsers.Contains(member)) && member != null && member.Settings != null && member.Settings.Status == BotMemberStatus.Approved;
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace CALRIBEX.LANVARO.Model.Telegram
         /// </summary>
         public virtual bool CanSendMedia(BotMember member)
         {
-            return AllowedMediaSending != null && AllowedMediaSending.Any((ITelegramUser j) => j.TelegramUsers.Contains(member)) && member != null && member.Settings != null && member.Settings.Status == BotMemberStatus.Approved;
+            return AllowedMediaSending != null && AllowedMediaSending.Any(j => j.TelegramUsers.Contains(member)) && member != null && member.Settings != null && member.Settings.Status == BotMemberStatus.Approved;
         }
 
         /// <summary>
@@ -230,14 +230,14 @@ namespace CALRIBEX.LANVARO.Model.Telegram
         [ModelMethod]
         public static void Fix()
         {
-            foreach (BotMember item in EntityStore.Query<BotMember>())
+            foreach (BotMember member in EntityStore.Query<BotMember>())
             {
-                if (item.Settings == null)
+                if (member.Settings == null)
                 {
-                    item.Settings = new BotMemberSettings();
+                    member.Settings = new BotMemberSettings();
                 }
-                item.Settings.RegistrationDate = item.CreatedDate;
-                item.Save(false);
+                member.Settings.RegistrationDate = member.CreatedDate;
+                member.Save(false);
             }
         }
 
@@ -265,7 +265,7 @@ namespace CALRIBEX.LANVARO.Model.Telegram
                 }
                 catch (Exception ex)
                 {
-                    LoggingExtension.TraceWarning(this, ex.Message);
+                    this.TraceWarning(ex.Message);
                     return null;
                 }
             }
