@@ -95,10 +95,10 @@ namespace CALRIBEX.LANVARO.Model.Communication
         /// </summary>
         public virtual void SendFormattedTemplate(Bot bot, CultureInfo culture, ResourceManager resourceManager, string key, object instance)
         {
-            string @string = resourceManager.GetString(key, culture);
-            if (!string.IsNullOrEmpty(@string))
+            string template = resourceManager.GetString(key, culture);
+            if (!string.IsNullOrEmpty(template))
             {
-                SendFormattedTemplate(bot, @string, instance);
+                SendFormattedTemplate(bot, template, instance);
             }
         }
 
@@ -117,10 +117,10 @@ namespace CALRIBEX.LANVARO.Model.Communication
 
         public virtual void SendTemplate(Bot bot, CultureInfo culture, ResourceManager resourceManager, string key, object instance)
         {
-            string @string = resourceManager.GetString(key, culture);
-            if (!string.IsNullOrEmpty(@string))
+            string template = resourceManager.GetString(key, culture);
+            if (!string.IsNullOrEmpty(template))
             {
-                SendTemplate(bot, @string, instance);
+                SendTemplate(bot, template, instance);
             }
         }
 
